@@ -52,8 +52,7 @@ internal static class Dictation
                     {
                         try
                         {
-                            string command = Console.ReadLine();
-                            if (command == "stop") engine.RecognizeAsyncStop();
+                            if (Console.ReadLine() == "stop") engine.RecognizeAsyncStop();
                             else engine.RecognizeAsyncCancel();
                         }
                         catch (ObjectDisposedException) { }
